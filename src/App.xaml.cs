@@ -44,6 +44,8 @@ public partial class App : Application
 
         // Run the first-run wizard if setup is incomplete
         EnsureFirstRunDefaults(configService);
+        // Read afresh: the wizard saved through its own service, and this copy predates it.
+        configService = new ConfigurationService();
 
         // Ensure startup setting is synchronized with configuration
         try

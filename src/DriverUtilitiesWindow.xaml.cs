@@ -139,11 +139,13 @@ namespace Garretia.Client
 
                     using (System.Diagnostics.Process? proc = System.Diagnostics.Process.Start(psi))
                     {
-                        // The exit code and the redirected output are never read, so a DISM
-                        // failure still reaches the "Exported to" status line. Both streams are
-                        // redirected but not drained, so a large volume of output could stall the
-                        // wait.
+                        // Both streams are drained before the wait, so a long output cannot stall
+                        // it; a non-zero exit code (DISM needs admin) becomes the failure below.
+                        var errorTask = proc?.StandardError.ReadToEndAsync();
+                        var output = proc?.StandardOutput.ReadToEnd();
                         proc?.WaitForExit();
+                        if (proc != null && proc.ExitCode != 0)
+                            throw new InvalidOperationException($"DISM exited with code {proc.ExitCode}. {output} {errorTask?.Result}".Trim());
                     }
                 });
                 StatusText.Text = "Exported to " + target;

@@ -92,12 +92,12 @@ namespace Garretia.Client
                 }
 
                 // Rows without a clientHash are dropped because the hash is the only key that
-                // links a server row back to a local app. ToDictionary throws on a duplicate hash,
-                // so two server rows with the same clientHash abort the whole check and land in
-                // the catch below.
+                // links a server row back to a local app. The same subkey name in two hives sends
+                // the same hash twice, so the first row for each hash is kept.
                 var byHash = payload.data
                     .Where(r => !string.IsNullOrWhiteSpace(r.clientHash))
-                    .ToDictionary(r => r.clientHash!, r => r);
+                    .GroupBy(r => r.clientHash!)
+                    .ToDictionary(g => g.Key, g => g.First());
 
                 // Apply per-item
                 int updated = 0;

@@ -33,8 +33,7 @@ namespace Garretia.Client
             _configService = new ConfigurationService();
             _originalConfig = _configService.Configuration;
             // Field-by-field copy, so edits made in the dialog stay out of the service's
-            // configuration until Save. FirstRunCompleted is not copied, so it keeps
-            // AppConfiguration's default here and Save writes that default back.
+            // configuration until Save.
             _currentConfig = new AppConfiguration
             {
                 Language = _originalConfig.Language,
@@ -48,7 +47,8 @@ namespace Garretia.Client
                 MinimizeToTray = _originalConfig.MinimizeToTray,
                 RunAtStartup = _originalConfig.RunAtStartup,
                 ShowDownloadDialog = _originalConfig.ShowDownloadDialog,
-                DefaultDownloadPath = _originalConfig.DefaultDownloadPath
+                DefaultDownloadPath = _originalConfig.DefaultDownloadPath,
+                FirstRunCompleted = _originalConfig.FirstRunCompleted
             };
 
             // Must run after _currentConfig exists, because setting SelectedItem below raises the

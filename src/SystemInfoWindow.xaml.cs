@@ -367,9 +367,11 @@ namespace Garretia.Client
             sb.AppendLine($".NET: {RuntimeInformation.FrameworkDescription}");
             try
             {
-                // Reads the main window's WebView2 from this worker thread. If that access throws,
-                // this section shows "unavailable".
-                var webViewRuntime = (System.Windows.Application.Current.MainWindow as MainWindow)?.webView?.CoreWebView2?.Environment?.BrowserVersionString ?? "Not Available";
+                // WPF objects belong to the UI thread, so the main window's WebView2 is read
+                // through the application's Dispatcher. If that access throws, this section
+                // shows "unavailable".
+                var webViewRuntime = System.Windows.Application.Current.Dispatcher.Invoke(() =>
+                    (System.Windows.Application.Current.MainWindow as MainWindow)?.webView?.CoreWebView2?.Environment?.BrowserVersionString) ?? "Not Available";
                 sb.AppendLine($"WebView2: {webViewRuntime}");
             }
             catch
