@@ -9,8 +9,6 @@ namespace Garretia.Client.Services
     /// </summary>
     public class LocalizationService
     {
-        public static LocalizationService Instance { get; } = new();
-
         private const string FallbackLanguage = "en";
 
         private static readonly Dictionary<string, Dictionary<string, string>> _texts = new(StringComparer.OrdinalIgnoreCase)
@@ -70,6 +68,9 @@ namespace Garretia.Client.Services
                 ["Tray.Exit"] = "Salir"
             }
         };
+
+        // Declared after the texts, since static fields are set in the order they are written.
+        public static LocalizationService Instance { get; } = new();
 
         private Dictionary<string, string> _current = _texts[FallbackLanguage];
 
