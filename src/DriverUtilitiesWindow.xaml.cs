@@ -99,7 +99,8 @@ namespace Garretia.Client
             }
             catch
             {
-                // Silencioso por diseño
+                // Rethrown so Scan_Click reports a failed scan rather than "No driver updates found".
+                throw;
             }
 
             return result;

@@ -351,7 +351,7 @@ namespace Garretia.Client
                     HistoryGrid.ItemsSource = items;
                 }
             }
-            catch { }
+            catch { StatusText.Text = "Could not read log."; }
         }
 
         private void ClearLog_Click(object sender, RoutedEventArgs e)

@@ -132,13 +132,8 @@ namespace Garretia.Client
                 // Apply language immediately so UI updates dynamically
                 try { LocalizationService.Instance.SetLanguage(selectedLanguage.Code); } catch { }
                 
-                // Check if language actually changed
-                if (_originalConfig.Language != selectedLanguage.Code)
-                {
-                    // The flag is never cleared by choosing the original language again, so the
-                    // restart prompt still appears; only Reset clears it.
-                    _languageChanged = true;
-                }
+                // Check if language actually changed; choosing the original again clears the flag.
+                _languageChanged = _originalConfig.Language != selectedLanguage.Code;
                 
                 UpdateCurrentUrlDisplay();
             }
@@ -253,6 +248,8 @@ namespace Garretia.Client
         /// </summary>
         private void Cancel_Click(object sender, RoutedEventArgs e)
         {
+            // The language was applied on selection, so the saved one is put back.
+            try { LocalizationService.Instance.SetLanguage(_originalConfig.Language); } catch { }
             Close();
         }
 
@@ -368,10 +365,9 @@ namespace Garretia.Client
                 if (!string.IsNullOrEmpty(executablePath))
                 {
                     // Start new instance
-                    Process.Start(new ProcessStartInfo
+                    // Passed as a list, so each argument is quoted and one with spaces stays whole.
+                    Process.Start(new ProcessStartInfo(executablePath, Environment.GetCommandLineArgs().Skip(1))
                     {
-                        FileName = executablePath,
-                        Arguments = string.Join(" ", Environment.GetCommandLineArgs().Skip(1)),
                         UseShellExecute = true
                     });
 

@@ -177,7 +177,7 @@ namespace Garretia.Client
                 sb.AppendLine($"AVX2: {Avx2.IsSupported}");
                 
                 // AVX512F may not be available in this .NET version, check using reflection
-                bool avx512Supported = (Type.GetType("System.Runtime.Intrinsics.X86.Avx512F, System.Runtime.Extensions")
+                bool avx512Supported = (Type.GetType("System.Runtime.Intrinsics.X86.Avx512F, System.Runtime.Intrinsics")
                     ?.GetProperty("IsSupported")
                     ?.GetValue(null) as bool?).GetValueOrDefault();
                 sb.AppendLine($"AVX512F: {avx512Supported}");
@@ -272,10 +272,11 @@ namespace Garretia.Client
 
                 int ssdCount = 0, hddCount = 0;
                 var ssdSizeLabels = new System.Collections.Generic.List<string>();
-                using var diskSearcher = new ManagementObjectSearcher("select Model, Size, MediaType, RotationRate from Win32_DiskDrive");
+                using var diskSearcher = new ManagementObjectSearcher("select Model, Size, MediaType from Win32_DiskDrive");
                 foreach (ManagementObject d in diskSearcher.Get().Cast<ManagementObject>())
                 {
-                    // Determine SSD by MediaType or RotationRate==0
+                    // Determine SSD by MediaType. Win32_DiskDrive has no RotationRate, so that read
+                    // throws into the catch below and leaves the disk counted by MediaType alone.
                     bool isSSD = false;
                     try
                     {
