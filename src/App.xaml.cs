@@ -85,7 +85,7 @@ public partial class App : Application
             return args.Any(arg => arg.Equals("/startup", StringComparison.OrdinalIgnoreCase) ||
                                    arg.Equals("--startup", StringComparison.OrdinalIgnoreCase));
         }
-        catch (Exception ex)
+        catch (Exception)
         {
             return false;
         }
@@ -123,12 +123,12 @@ public partial class App : Application
                         var wizardConfigService = new ConfigurationService();
                         wizardConfigService.UpdateConfiguration(c => { c.FirstRunCompleted = true; });
                     }
-                    catch (Exception ex)
+                    catch (Exception)
                     {
                     }
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
             }
         }
