@@ -34,7 +34,7 @@ namespace Garretia.Client
                 OsText.Text = $"OS: {Environment.OSVersion.VersionString}";
                 // Reads the WebView2 runtime version from the main window, which only has one
                 // after its CoreWebView2 has initialised; before that it shows "Not Available".
-                var wv2Version = Application.Current.MainWindow as MainWindow is MainWindow mw && mw.webView?.CoreWebView2?.Environment?.BrowserVersionString != null
+                var wv2Version = Application.Current.MainWindow is MainWindow mw && mw.webView?.CoreWebView2?.Environment?.BrowserVersionString != null
                     ? mw.webView.CoreWebView2.Environment.BrowserVersionString
                     : "Not Available";
                 WebViewText.Text = $"WebView2: {wv2Version}";
