@@ -105,13 +105,13 @@ namespace Garretia.Client
                 using var csSearcher = new ManagementObjectSearcher("select Manufacturer, Model from Win32_ComputerSystem");
                 // The WMI classes can return several instances, so each is written in full, one
                 // after another.
-                foreach (ManagementObject cs in csSearcher.Get().Cast<ManagementObject>())
+                foreach (ManagementObject cs in csSearcher.Get())
                 {
                     sb.AppendLine($"Manufacturer: {cs["Manufacturer"]}");
                     sb.AppendLine($"Model: {cs["Model"]}");
                 }
                 using var biosSearcher = new ManagementObjectSearcher("select SMBIOSBIOSVersion, ReleaseDate from Win32_BIOS");
-                foreach (ManagementObject bios in biosSearcher.Get().Cast<ManagementObject>())
+                foreach (ManagementObject bios in biosSearcher.Get())
                 {
                     sb.AppendLine($"BIOS: {bios["SMBIOSBIOSVersion"]}");
                     if (bios["ReleaseDate"] != null)
@@ -132,7 +132,7 @@ namespace Garretia.Client
             try
             {
                 using var cpuSearcher = new ManagementObjectSearcher("select Name, Manufacturer, MaxClockSpeed, NumberOfCores, NumberOfLogicalProcessors, Family, Stepping from Win32_Processor");
-                foreach (ManagementObject cpu in cpuSearcher.Get().Cast<ManagementObject>())
+                foreach (ManagementObject cpu in cpuSearcher.Get())
                 {
                     sb.AppendLine($"CPU Vendor: {cpu["Manufacturer"]}");
                     sb.AppendLine($"CPU Brand: {cpu["Name"]}");
@@ -197,7 +197,7 @@ namespace Garretia.Client
             try
             {
                 using var memSearcher = new ManagementObjectSearcher("select TotalVisibleMemorySize, FreePhysicalMemory from Win32_OperatingSystem");
-                foreach (ManagementObject os in memSearcher.Get().Cast<ManagementObject>())
+                foreach (ManagementObject os in memSearcher.Get())
                 {
                     // WMI reports these in kilobytes, so 16,777,216 KB times 1024 gives 16 GB.
                     ulong total = Convert.ToUInt64(os["TotalVisibleMemorySize"]); // KB
@@ -218,7 +218,7 @@ namespace Garretia.Client
             {
                 using var gpuSearcher = new ManagementObjectSearcher(
                     "select Name, DriverVersion, DriverDate, AdapterRAM, PNPDeviceID, CurrentRefreshRate from Win32_VideoController");
-                foreach (ManagementObject gpu in gpuSearcher.Get().Cast<ManagementObject>())
+                foreach (ManagementObject gpu in gpuSearcher.Get())
                 {
                     sb.AppendLine($"GPU: {gpu["Name"]}");
                     sb.AppendLine($"Driver: {gpu["DriverVersion"]}");
@@ -273,7 +273,7 @@ namespace Garretia.Client
                 int ssdCount = 0, hddCount = 0;
                 var ssdSizeLabels = new System.Collections.Generic.List<string>();
                 using var diskSearcher = new ManagementObjectSearcher("select Model, Size, MediaType from Win32_DiskDrive");
-                foreach (ManagementObject d in diskSearcher.Get().Cast<ManagementObject>())
+                foreach (ManagementObject d in diskSearcher.Get())
                 {
                     // Determine SSD by MediaType. Win32_DiskDrive has no RotationRate, so that read
                     // throws into the catch below and leaves the disk counted by MediaType alone.
@@ -321,7 +321,7 @@ namespace Garretia.Client
             try
             {
                 using var audioSearcher = new ManagementObjectSearcher("select Name from Win32_SoundDevice");
-                foreach (ManagementObject a in audioSearcher.Get().Cast<ManagementObject>())
+                foreach (ManagementObject a in audioSearcher.Get())
                 {
                     sb.AppendLine($"{a["Name"]}");
                 }
@@ -337,7 +337,7 @@ namespace Garretia.Client
             try
             {
                 using var nicSearcher = new ManagementObjectSearcher("select Name from Win32_NetworkAdapter where NetEnabled = true");
-                foreach (ManagementObject nic in nicSearcher.Get().Cast<ManagementObject>())
+                foreach (ManagementObject nic in nicSearcher.Get())
                 {
                     sb.AppendLine($"{nic["Name"]}");
                 }
@@ -383,7 +383,7 @@ namespace Garretia.Client
             return sb.ToString();
         }
 
-        private static (string vendorIdHex, string deviceIdHex) ParseVendorDevice(string pnpDeviceId)
+        private static (string vendorIdHex, string deviceIdHex) ParseVendorDevice(string? pnpDeviceId)
         {
             try
             {
